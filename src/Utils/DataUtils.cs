@@ -13,7 +13,7 @@ namespace data.sql.v1.Core
     {
         public static void RemoveFile(string token, String dbConnection = "SRVSQL_FILE", String dbTable = "dbo.W_ARCHIVO")
         {
-            data.sql.v1.DataSQL dataSQL = new DataSQL(new DataConfig.Server("")
+            data.sql.v1.Core.DataSQL dataSQL = new DataSQL(new DataConfig.Server("")
             {
                 name_connectionStrings = dbConnection
             });
@@ -30,7 +30,7 @@ namespace data.sql.v1.Core
         public static DBFileResult DownloadFile(string token, String dbConnection = "SRVSQL_FILE", String dbTable = "dbo.W_ARCHIVO")
         {
             DBFileResult dBFileResult = new DBFileResult();
-            data.sql.v1.DataSQL dataSQL = new DataSQL(new DataConfig.Server("")
+            data.sql.v1.Core.DataSQL dataSQL = new DataSQL(new DataConfig.Server("")
             {
                 name_connectionStrings = dbConnection
             });

@@ -69,9 +69,9 @@ namespace data.sql.v1.Core
                     if (dbRequest.type == 2) { dbResponse = dataSql.UpdateData(dbRequest, true); }
                     if (dbRequest.type == 3) { dbResponse = dataSql.DeleteData(dbRequest, true); }
                     if (dbRequest.type == 4) { dbResponse = dataSql.RunQuery(dbRequest, _dataConfig._transactRules, _dataConfig._transactField, 2, dbRequest.transaction); }
-                    if (dbRequest.type == 5) { dbResponse = dataSql.RunQuery(dbRequest.table, dbRequest, System.Data.CommandType.StoredProcedure, transaction: dbRequest.transaction); }
-                    if (dbRequest.type == 6) { dbResponse = dataSql.RunCommand(dbRequest.table, dbRequest, null, System.Data.CommandType.StoredProcedure, transaction: dbRequest.transaction); }
-                    if (dbRequest.type == 7) { dbResponse = dataSql.EmailData(dbRequest, _dataConfig._transactRules, _dataConfig._transactField, transaction:dbRequest.transaction); }
+                    if (dbRequest.type == 5) { dbResponse = dataSql.RunQuery(dbRequest.table, dbRequest, System.Data.CommandType.StoredProcedure, Task: dbRequest.transaction); }
+                    if (dbRequest.type == 6) { dbResponse = dataSql.RunCommand(dbRequest.table, dbRequest, null, System.Data.CommandType.StoredProcedure, Task: dbRequest.transaction); }
+                    if (dbRequest.type == 7) { dbResponse = dataSql.EmailData(dbRequest, _dataConfig._transactRules, _dataConfig._transactField, Task:dbRequest.transaction); }
                     if (dbRequest.type == 8) { dbResponse = dataSql.RunQuery(dbRequest); }
 
                     dbResponse.token = dbRequest.token;
