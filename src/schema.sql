@@ -18,3 +18,12 @@ CREATE TABLE dbo.W_ARCHIVO (
     ARCHIVO VARBINARY(max) NULL,
     URL_BLOB NVARCHAR(1000) NULL
 );
+
+-- Correlatives by type, and the stored script that gives the next one (DataActions.GetNumberCorrelative).
+CREATE TABLE dbo.W_CORRELATIVO (
+    TIPO VARCHAR(50) NOT NULL PRIMARY KEY,
+    NUMERO INT NOT NULL
+);
+
+INSERT INTO dbo.W_SCRIPTS (C_SCRIPT, NOM_SCRIPT, CADENA_SCRIPT) VALUES ('gbl_obtener_numero_correlativo_por_tipo', 'gbl_obtener_numero_correlativo_por_tipo',
+    'update W_CORRELATIVO set NUMERO = NUMERO + 1 where TIPO = ''{tipo}''; select NUMERO from W_CORRELATIVO where TIPO = ''{tipo}''');
