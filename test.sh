@@ -21,4 +21,10 @@ dotnet .run/sqlserver/SqlServer.dll 14330 src/schema.sql > .run/sqlserver.log 2>
 pids+=($!)
 wait_port 14330
 
+# Azure Blob storage: Azurite on loopback
+[ -x node_modules/.bin/azurite-blob ] || npm ci --no-audit --no-fund
+node_modules/.bin/azurite-blob --silent --inMemoryPersistence --skipApiVersionCheck --blobHost 127.0.0.1 --blobPort 10000 > .run/azurite.log 2>&1 &
+pids+=($!)
+wait_port 10000
+
 dotnet test tests/Backend.Tests
