@@ -27,4 +27,16 @@ node_modules/.bin/azurite-blob --silent --inMemoryPersistence --skipApiVersionCh
 pids+=($!)
 wait_port 10000
 
-dotnet test tests/Backend.Tests
+# SMTP server and SendGrid's API: stand-ins on loopback, with TLS from a local CA
+export OPENSSL_CONF="$PWD/stubs/Mail/openssl.cnf"
+rm -rf .run/mail
+dotnet build stubs/Mail -o .run/mailhost -v q -nologo
+dotnet .run/mailhost/Mail.dll .run/mail backend@localhost secreto 8025 > .run/mail.log 2>&1 &
+pids+=($!)
+wait_port 25
+wait_port 8025
+cat /etc/ssl/certs/ca-certificates.crt .run/mail/ca.pem > .run/ca-bundle.pem
+
+dotnet build tests/Backend.Tests -v q -nologo
+MAIL_DIR="$PWD/.run/mail" SSL_CERT_FILE="$PWD/.run/ca-bundle.pem" HTTPS_PROXY=http://127.0.0.1:8025 NO_PROXY=localhost,127.0.0.1 \
+    dotnet test tests/Backend.Tests --no-build

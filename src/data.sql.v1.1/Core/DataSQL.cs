@@ -699,8 +699,8 @@ namespace data.sql.v1.Core
             }
 
             DataSQL identifier = new DataSQL(new DataConfig.Server(""));
-            result = identifier.RunQuery(SQLTransactRules, SQLFormRequest, CommandType.Text, false, false, SQLTransaction);
-            result_format = identifier.RunQuery("select * from W_FORMATOS where CODIGO=@codigo_formato", SQLFormRequest, CommandType.Text, false, false, SQLTransaction);
+            result = identifier.RunQuery(SQLTransactRules, SQLFormRequest, CommandType.Text, false, false, null);
+            result_format = identifier.RunQuery("select * from W_FORMATOS where CODIGO=@codigo_formato", SQLFormRequest, CommandType.Text, false, false, null);
 
             if (result.result.rowsCount != 0 && result_format.result.rowsCount != 0)
             {
