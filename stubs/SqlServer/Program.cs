@@ -48,7 +48,6 @@ namespace SqlServer
     public partial class Session
     {
         private static long _lastTransaction;
-        private static Session _transactionOwner;
 
         private bool _fmtOnly, _browse;
         private string _bulkTable;
@@ -96,12 +95,12 @@ namespace SqlServer
 
         #region T-SQL
         //Lo que el T-SQL de la libreria escribe distinto de SQLite
-        private static string ToSqlite(string sql)
+        private string ToSqlite(string sql)
         {
             sql = Regex.Replace(sql, @"\[dbo\]\.|\bdbo\.|\bWITH\s*\(\s*NOLOCK\s*\)", "", RegexOptions.IgnoreCase);
             sql = Regex.Replace(sql, @"\bISNULL\s*\(", "IFNULL(", RegexOptions.IgnoreCase);
             sql = Regex.Replace(sql, @"\(\s*max\s*\)", "", RegexOptions.IgnoreCase);
-            return Regex.Replace(sql, @"@@trancount", _transactionOwner == null ? "0" : "1", RegexOptions.IgnoreCase);
+            return Regex.Replace(sql, @"@@trancount", _transaction == 0 ? "0" : "1", RegexOptions.IgnoreCase);
         }
 
         //select top N ... => select ... LIMIT N
@@ -346,7 +345,6 @@ namespace SqlServer
                     Statement("BEGIN", null, false);
                     _out.SetLength(0);
                     _transaction = Interlocked.Increment(ref _lastTransaction);
-                    _transactionOwner = this;
                     EnvChange(8, BitConverter.GetBytes(_transaction), new byte[0]);
                 }
                 else if (request == 7 || request == 8)
@@ -367,7 +365,6 @@ namespace SqlServer
         {
             long transaction = _transaction;
             _transaction = 0;
-            _transactionOwner = null;
             Statement(sql, null, false);
             _out.SetLength(0);
             EnvChange(change, new byte[0], BitConverter.GetBytes(transaction));

@@ -232,7 +232,7 @@ namespace SqlServer
         private static readonly DateTime Epoch = new DateTime(1900, 1, 1);
 
         public string Name, Table, Base;
-        public byte Type, Length, Scale;
+        public byte Type, Scale;
         public bool Key, Max;
 
         //Tipo TDS para el tipo declarado en SQLite
@@ -326,12 +326,11 @@ namespace SqlServer
                     }
                     break;
                 case DECIMALN: case NUMERICN:
-                    column.Length = r.ReadByte();
-                    r.ReadByte();
+                    r.ReadBytes(2);
                     column.Scale = r.ReadByte();
                     break;
                 default:
-                    column.Length = r.ReadByte();
+                    r.ReadByte();
                     break;
             }
             return column;
