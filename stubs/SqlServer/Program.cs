@@ -190,9 +190,7 @@ namespace SqlServer
             }
             catch (Exception Ex)
             {
-                _out.SetLength(mark);
-                Error(Ex is SqliteException sqlite ? sqlite.SqliteErrorCode : 50000, Ex.Message);
-                Done(rpc ? (byte)0xFE : (byte)0xFD, 0x02, 0, 0);
+                Fail(mark, rpc ? (byte)0xFE : (byte)0xFD, Ex);
             }
         }
 
@@ -308,8 +306,7 @@ namespace SqlServer
                 string body = command.ExecuteScalar() as string;
                 if (body == null)
                 {
-                    Error(2812, "Could not find stored procedure '" + procedure + "'.");
-                    Done(0xFE, 0x02, 0, 0);
+                    Fail(0, 0xFE, new Exception("Could not find stored procedure '" + procedure + "'."));
                     return;
                 }
                 Batch(body, parameters, true);
@@ -355,9 +352,7 @@ namespace SqlServer
             }
             catch (SqliteException Ex)
             {
-                _out.SetLength(0);
-                Error(Ex.SqliteErrorCode, Ex.Message);
-                Done(0xFD, 0x02, 0, 0);
+                Fail(0, 0xFD, Ex);
             }
         }
 
@@ -408,9 +403,7 @@ namespace SqlServer
             }
             catch (Exception Ex)
             {
-                _out.SetLength(0);
-                Error(50000, Ex.Message);
-                Done(0xFD, 0x02, 0, 0);
+                Fail(0, 0xFD, Ex);
             }
         }
         #endregion

@@ -164,20 +164,23 @@ namespace SqlServer
             _writer.Write(count);
         }
 
-        private void Error(int number, string message)
+        //Token ERROR con el mensaje del motor; lo escrito desde la marca se descarta
+        private void Fail(long mark, byte token, Exception Ex)
         {
-            _failed = message;
+            _out.SetLength(mark);
+            _failed = Ex.Message;
             Token(0xAA, w =>
             {
-                w.Write(number);
+                w.Write(Ex is Microsoft.Data.Sqlite.SqliteException sqlite ? sqlite.SqliteErrorCode : 50000);
                 w.Write((byte)1);
                 w.Write((byte)16);
-                w.Write((ushort)message.Length);
-                w.Write(Encoding.Unicode.GetBytes(message));
+                w.Write((ushort)Ex.Message.Length);
+                w.Write(Encoding.Unicode.GetBytes(Ex.Message));
                 BVarChar(w, "backend");
                 BVarChar(w, "");
                 w.Write(1);
             });
+            Done(token, 0x02, 0, 0);
         }
 
         private void ColMetadata(List<Column> columns)
@@ -226,8 +229,7 @@ namespace SqlServer
 
     public class Column
     {
-        public const byte INTN = 0x26, BITN = 0x68, FLTN = 0x6D, DECIMALN = 0x6A, NUMERICN = 0x6C, DATETIMN = 0x6F, GUID = 0x24,
-            NVARCHAR = 0xE7, NCHAR = 0xEF, VARCHAR = 0xA7, CHAR = 0xAF, VARBINARY = 0xA5, BINARY = 0xAD, IMAGE = 0x22, TEXT = 0x23, NTEXT = 0x63;
+        public const byte INTN = 0x26, BITN = 0x68, FLTN = 0x6D, DECIMALN = 0x6A, DATETIMN = 0x6F, NVARCHAR = 0xE7, VARBINARY = 0xA5, IMAGE = 0x22, NTEXT = 0x63;
         public static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
         private static readonly DateTime Epoch = new DateTime(1900, 1, 1);
 
@@ -311,21 +313,20 @@ namespace SqlServer
             Column column = new Column { Type = r.ReadByte() };
             switch (column.Type)
             {
-                case NVARCHAR: case NCHAR: case VARCHAR: case CHAR:
+                case NVARCHAR:
                     column.Max = r.ReadUInt16() == 0xFFFF;
                     r.ReadBytes(5);
                     break;
-                case VARBINARY: case BINARY:
+                case VARBINARY:
                     column.Max = r.ReadUInt16() == 0xFFFF;
                     break;
-                case IMAGE: case TEXT: case NTEXT:
+                case IMAGE:
                     r.ReadInt32();
-                    if (column.Type != IMAGE)
-                    {
-                        r.ReadBytes(5);
-                    }
                     break;
-                case DECIMALN: case NUMERICN:
+                case NTEXT:
+                    r.ReadBytes(9);
+                    break;
+                case DECIMALN:
                     r.ReadBytes(2);
                     column.Scale = r.ReadByte();
                     break;
@@ -339,7 +340,7 @@ namespace SqlServer
         public object ReadValue(BinaryReader r)
         {
             byte[] data;
-            if (Type == IMAGE || Type == TEXT || Type == NTEXT)
+            if (Type == IMAGE || Type == NTEXT)
             {
                 int length = r.ReadInt32();
                 data = length < 0 ? null : r.ReadBytes(length);
@@ -354,7 +355,7 @@ namespace SqlServer
                 }
                 data = total == ulong.MaxValue ? null : chunks.ToArray();
             }
-            else if (Type == NVARCHAR || Type == NCHAR || Type == VARCHAR || Type == CHAR || Type == VARBINARY || Type == BINARY)
+            else if (Type == NVARCHAR || Type == VARBINARY)
             {
                 ushort length = r.ReadUInt16();
                 data = length == 0xFFFF ? null : r.ReadBytes(length);
@@ -370,15 +371,13 @@ namespace SqlServer
             }
             switch (Type)
             {
-                case NVARCHAR: case NCHAR: case NTEXT: return Encoding.Unicode.GetString(data);
-                case VARCHAR: case CHAR: case TEXT: return Encoding.Latin1.GetString(data);
+                case NVARCHAR: case NTEXT: return Encoding.Unicode.GetString(data);
                 case INTN: return data.Length == 1 ? data[0] : data.Length == 2 ? BitConverter.ToInt16(data) : data.Length == 4 ? BitConverter.ToInt32(data) : BitConverter.ToInt64(data);
                 case BITN: return data[0] != 0;
                 case FLTN: return data.Length == 4 ? BitConverter.ToSingle(data) : BitConverter.ToDouble(data);
-                case GUID: return new Guid(data).ToString();
                 case DATETIMN:
                     return Epoch.AddDays(BitConverter.ToInt32(data, 0)).AddTicks((long)Math.Round(BitConverter.ToUInt32(data, 4) * (double)TimeSpan.TicksPerSecond / 300));
-                case DECIMALN: case NUMERICN:
+                case DECIMALN:
                     int[] bits = new int[4];
                     Buffer.BlockCopy(data, 1, bits, 0, data.Length - 1);
                     return new SqlDecimal(38, Scale, data[0] == 1, bits).Value;
