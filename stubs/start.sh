@@ -31,10 +31,9 @@ start_azurite() {
 # SMTP server (port 25) and SendGrid's API (HTTPS proxy on port 8025), with TLS from a local CA;
 # messages are kept in .run/mail; the callers' environment goes in MAIL_ENV
 start_mail() {
-    export OPENSSL_CONF="$PWD/stubs/Mail/openssl.cnf"
     rm -rf .run/mail
     dotnet build stubs/Mail -o .run/mailhost -v q -nologo
-    dotnet .run/mailhost/Mail.dll .run/mail backend@localhost secreto 8025 > .run/mail.log 2>&1 &
+    dotnet .run/mailhost/Mail.dll .run/mail backend@localhost secreto 8025 SG.prueba > .run/mail.log 2>&1 &
     pids+=($!)
     wait_port 25
     wait_port 8025

@@ -1,8 +1,8 @@
 // Stand-ins for the mail hosts of DataSQL.EmailData, on loopback: an SMTP server on port 25 (STARTTLS, AUTH),
 // handed on to the SmtpServer package, and SendGrid's API behind an HTTPS proxy (CONNECT) that accepts
-// POST /v3/mail/send and answers 202. Each message is kept as a file in the folder given; the certificates
+// POST /v3/mail/send with the API key given and answers 202 (401 for another key). Each message is kept as a file in the folder given; the certificates
 // come from a local CA whose certificate is written there as ca.pem.
-// Usage: dotnet run -- <folder> <smtp user> <smtp password> <proxy port>
+// Usage: dotnet run -- <folder> <smtp user> <smtp password> <proxy port> <SendGrid API key>
 using System;
 using System.Buffers;
 using System.IO;
@@ -41,7 +41,7 @@ namespace Mail
             ISmtpServerOptions options = new SmtpServerOptionsBuilder()
                 .ServerName("localhost")
                 .Endpoint(endpoint => endpoint.Endpoint(new IPEndPoint(IPAddress.Loopback, 25)).Certificate(certificate)
-                    .SupportedSslProtocols(SslProtocols.Tls | SslProtocols.Tls12 | SslProtocols.Tls13).AuthenticationRequired(true).AllowUnsecureAuthentication(false))
+                    .SupportedSslProtocols(SslProtocols.Tls12 | SslProtocols.Tls13).AuthenticationRequired(true).AllowUnsecureAuthentication(false))
                 .Build();
             Task smtp = new SmtpServer.SmtpServer(options, services).StartAsync(CancellationToken.None);
 
@@ -51,7 +51,7 @@ namespace Mail
             while (true)
             {
                 TcpClient client = proxy.AcceptTcpClient();
-                Task.Run(() => SendGrid(client, certificate));
+                Task.Run(() => SendGrid(client, certificate, args[4]));
             }
         }
 
@@ -90,7 +90,7 @@ namespace Mail
             }
         }
 
-        private static void SendGrid(TcpClient client, X509Certificate2 certificate)
+        private static void SendGrid(TcpClient client, X509Certificate2 certificate, string key)
         {
             using (client)
             {
@@ -106,11 +106,15 @@ namespace Mail
                 byte[] body = new byte[length];
                 tls.ReadExactly(body);
                 bool send = head.StartsWith("POST /v3/mail/send ");
-                if (send)
+                bool allowed = Regex.IsMatch(head, @"^Authorization:\s*Bearer " + Regex.Escape(key) + "\r$", RegexOptions.IgnoreCase | RegexOptions.Multiline);
+                if (send && allowed)
                 {
                     Keep(".json", body);
                 }
-                byte[] answer = Encoding.ASCII.GetBytes(send ? "HTTP/1.1 202 Accepted\r\nContent-Length: 0\r\nConnection: close\r\n\r\n" : "HTTP/1.1 404 Not Found\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
+                string denied = "{\"errors\":[{\"message\":\"clave de API no valida\"}]}";
+                byte[] answer = Encoding.ASCII.GetBytes(!send ? "HTTP/1.1 404 Not Found\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"
+                    : allowed ? "HTTP/1.1 202 Accepted\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"
+                    : "HTTP/1.1 401 Unauthorized\r\nContent-Type: application/json\r\nContent-Length: " + denied.Length + "\r\nConnection: close\r\n\r\n" + denied);
                 tls.Write(answer);
                 tls.Flush();
             }

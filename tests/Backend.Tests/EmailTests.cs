@@ -32,10 +32,11 @@ namespace Backend.Tests
             return Directory.GetFiles(Environment.GetEnvironmentVariable("MAIL_DIR"), "*" + extension).OrderBy(f => f).ToArray();
         }
 
-        private static void UseSendGrid(bool use)
+        private static void UseSendGrid(bool use, string key = "SG.prueba")
         {
             Configuration config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
             config.AppSettings.Settings["useSengrid"].Value = use.ToString();
+            config.AppSettings.Settings["apiSengrid"].Value = key;
             config.Save();
             ConfigurationManager.RefreshSection("appSettings");
         }
@@ -62,7 +63,7 @@ namespace Backend.Tests
         }
 
         [Fact]
-        public void SendGridSendsTheSameMessageInsideABatchTransaction()
+        public void SendGridSendsInsideABatchTransactionAndReportsARefusedKey()
         {
             int before = Received(".json").Length;
             DBRequest request = Email("P1");
@@ -71,9 +72,12 @@ namespace Backend.Tests
             try
             {
                 List<DBResponse> responses = Db.Execute(out List<string> errors, request);
+                UseSendGrid(true, "SG.revocada");
+                List<DBResponse> refused = Db.Execute(out _, Email("P1"));
 
                 Assert.Empty(errors);
                 Assert.Empty(responses.Last().Errors);
+                Assert.Contains("clave de API no valida", Assert.Single(refused[0].Errors));
             }
             finally
             {

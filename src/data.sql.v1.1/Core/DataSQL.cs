@@ -776,7 +776,7 @@ namespace data.sql.v1.Core
                             }
                         }
                         Body = System.Web.HttpUtility.HtmlDecode(formBody.DocumentNode.OuterHtml);
-                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls;
+                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
                         //----------------------------------------------------------------------
                         //configuracion del email
                         //----------------------------------------------------------------------
@@ -882,7 +882,7 @@ namespace data.sql.v1.Core
                                     SGMessage.Attachments = SGAttachament;
                                 }
                                 var response = client.SendEmailAsync(SGMessage).Result;
-                                if (response.StatusCode.Equals(HttpStatusCode.BadRequest))
+                                if (!response.IsSuccessStatusCode)
                                 {
                                     throw new Exception(response.Body.ReadAsStringAsync().Result);
                                 }
