@@ -63,9 +63,11 @@ namespace Backend.Tests
             List<DBResponse> responses = Db.Execute(out _,
                 Db.Request(8, "", "", "table", "CIUDAD", "condition", "C_CIUDAD = 3"),
                 Db.Request(8, "", "", "table", "CIUDAD"),
-                Db.Request(8, "", "", "table", "", "condition", "1=1"));
+                Db.Request(8, "", "", "table", "", "condition", "1=1"),
+                Db.Request(8, "", "", "table", "CIUDAD", "condition", "NOMBRE = @nombre", "nombre", "Cusco"));
 
             Assert.Equal("Arequipa", Assert.Single(responses[0].result.rows)["NOMBRE"]);
+            Assert.Equal(2L, Assert.Single(responses[3].result.rows)["C_CIUDAD"]);
             Assert.Equal("Falta definir la variable [table] o [condition].", Assert.Single(responses[1].Errors));
             Assert.Equal("Las variables [table] o [condition] deben tener un valor.", Assert.Single(responses[2].Errors));
         }

@@ -53,6 +53,25 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void TableAndColumnNamesAreQuoted()
+        {
+            Db.Run("CREATE TABLE [DETALLE TAREA] (C_TAREA INT PRIMARY KEY, [ORDER] INT)");
+
+            DBRequest second = Db.Request(1, "DETALLE TAREA", "", "ORDER", 20);
+            second.add_item(Computed("C_TAREA", "GetNextId"));
+
+            List<DBResponse> responses = Db.Execute(out List<string> errors,
+                Db.Request(1, "DETALLE TAREA", "", "C_TAREA", 1, "ORDER", 10),
+                second,
+                Db.Request(2, "DETALLE TAREA", "C_TAREA = 1", "C_TAREA", 1, "ORDER", 30),
+                Db.Request(3, "DETALLE TAREA", "C_TAREA = 2"));
+
+            Assert.Empty(errors);
+            Assert.All(responses, response => Assert.Empty(response.Errors));
+            Assert.Equal(30L, Assert.Single(Db.Rows("DETALLE TAREA"))["ORDER"]);
+        }
+
+        [Fact]
         public void ComputedValuesOfABatch()
         {
             DBRequest first = Db.Request(1, "PEDIDO", "", "SERIE", "S4", "CLIENTE", "Rosa");

@@ -520,7 +520,7 @@ namespace data.sql.v1.Core
                 result.Errors.Add("Las variables [table] o [condition] deben tener un valor.");
                 return result;
             }
-            result = RunQuery(string.Format(@"SELECT * FROM {0} WHERE {1}", tabla,condicion),null);
+            result = RunQuery(string.Format(@"SELECT * FROM {0} WHERE {1}", GetQuotedName(tabla.ToString()),condicion),SQLFormRequest);
             return result;
         }
 
@@ -548,7 +548,7 @@ namespace data.sql.v1.Core
                     ColumnName.Add(item.name);
                 }
 
-                SQLScriptColumnMin = ("select top 0 " + string.Join(",", ColumnName) + " from " + SQLFormRequest.table);
+                SQLScriptColumnMin = ("select top 0 " + string.Join(",", ColumnName.Select(GetQuotedName)) + " from " + GetQuotedName(SQLFormRequest.table));
                 resultScript = RunQuery(SQLScriptColumnMin,null,CommandType.Text,true,false,null);
 
                 if (resultScript.Errors.Count() == 0)
@@ -606,7 +606,7 @@ namespace data.sql.v1.Core
                     ColumnName.Add(item.name);
                 }
 
-                SQLScriptColumnMin = ("select top 0 " + string.Join(",", ColumnName) + " from " + SQLFormRequest.table + " where " + SQLFormRequest.condition);
+                SQLScriptColumnMin = ("select top 0 " + string.Join(",", ColumnName.Select(GetQuotedName)) + " from " + GetQuotedName(SQLFormRequest.table) + " where " + SQLFormRequest.condition);
                 resultScript = RunQuery(SQLScriptColumnMin, SQLFormRequest, CommandType.Text, true, false, null);
 
                 if (resultScript.Errors.Count() == 0)
@@ -655,7 +655,7 @@ namespace data.sql.v1.Core
 
             if (SQLFormRequest.table.Length != 0 && SQLFormRequest.condition.Length != 0)
             {
-                SQLDelete = ("DELETE FROM " + SQLFormRequest.table + " WHERE " + SQLFormRequest.condition);
+                SQLDelete = ("DELETE FROM " + GetQuotedName(SQLFormRequest.table) + " WHERE " + SQLFormRequest.condition);
 
                 if (!Task)
                 {
@@ -979,6 +979,12 @@ namespace data.sql.v1.Core
             }
 
             return result;
+        }
+
+        //nombre de tabla o columna entre corchetes, por partes (esquema.tabla)
+        public static string GetQuotedName(string SQLName)
+        {
+            return string.Join(".", SQLName.Split('.').Select(part => "[" + part.Replace("]", "]]") + "]"));
         }
 
         public string MasiveSaveData(string NameOfTable, List<Dictionary<string,object>> DataToSave, Dictionary<string,Type> ColumnsType = null)

@@ -49,7 +49,7 @@ namespace data.sql.v1.Core
             object max_length = SQLFormRequest.search_item_value("max_length", SQLFormRequestItem.action.args);
             object ref_union = SQLFormRequest.search_item_value("columns", SQLFormRequestItem.action.args);
 
-            var  output = $"SELECT ISNULL(MAX(CAST({SQLFormRequestItem.originalName} AS INT)),0)+1 as NUMERO from {SQLFormRequest.table} WITH (NOLOCK)";
+            var  output = $"SELECT ISNULL(MAX(CAST({DataSQL.GetQuotedName(SQLFormRequestItem.originalName)} AS INT)),0)+1 as NUMERO from {DataSQL.GetQuotedName(SQLFormRequest.table)} WITH (NOLOCK)";
             var  _returnValue = new object();
 
             var dataSQL = new DataSQL(SQLObject.ConfigServer);
@@ -77,7 +77,7 @@ namespace data.sql.v1.Core
                     {
                         throw (new Exception($"La columna de referencia [{item}] no existe en la petición."));
                     }
-                    filter += $"{item}='{_sitem.ToString().Replace("'", "''")}'";
+                    filter += $"{DataSQL.GetQuotedName(item)}='{_sitem.ToString().Replace("'", "''")}'";
                 }
 
                 output = $"{output} where {filter}";
