@@ -110,9 +110,10 @@ namespace SqlServer
             return top.Success ? top.Groups[1].Value + sql.Substring(top.Length) + "\nLIMIT " + top.Groups[2].Value : sql;
         }
 
+        //primera palabra, o el primer signo si la sentencia empieza con uno; vacio si solo hay comentarios
         private static string FirstWord(string sql)
         {
-            return Regex.Match(sql, @"^(?:\s|--[^\n]*(?:\n|$)|/\*.*?\*/)*(\w*)", RegexOptions.Singleline).Groups[1].Value.ToUpperInvariant();
+            return Regex.Match(sql, @"^(?:\s|--[^\n]*(?:\n|$)|/\*.*?\*/)*(\w+|\S)?", RegexOptions.Singleline).Groups[1].Value.ToUpperInvariant();
         }
 
         //Separa las sentencias por ';' fuera de textos, nombres y comentarios

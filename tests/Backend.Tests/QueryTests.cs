@@ -19,10 +19,15 @@ namespace Backend.Tests
         {
             List<DBResponse> byName = Db.Execute(out _, Db.Request(0, "", "", "script", "ciudades_por_pais", "pais", "PE"));
             List<DBResponse> byCode = Db.Execute(out _, Db.Request(0, "", "", "script", "Q1", "pais", "EC"));
+            DBRequest noted = Db.Request(0, "", "", "script", "Q1", "pais", "PE", "nota", "/* revisar */");
+            noted.UserNameSession = "ana\nventas";
+            List<DBResponse> withNote = Db.Execute(out _, noted);
 
             Assert.Empty(byName[0].Errors);
             Assert.Equal(3, byName[0].result.rowsCount);
             Assert.Equal("Quito", byCode[0].result.rows[0]["NOMBRE"]);
+            Assert.Empty(withNote[0].Errors);
+            Assert.Equal(3, withNote[0].result.rowsCount);
         }
 
         [Fact]
@@ -37,6 +42,7 @@ namespace Backend.Tests
             Assert.Equal(3, responses[0].result.rowsCount);
             Assert.Equal(new object[] { "Lima", "Cusco" }, responses[0].result.rows.ConvertAll(r => r["NOMBRE"]));
             Assert.Single(responses[1].result.rows);
+            Assert.Equal(1, responses[1].result.rowsCount);
             Assert.Equal("Cusco", responses[1].result.rows[0]["NOMBRE"]);
         }
 

@@ -389,7 +389,7 @@ namespace data.sql.v1.Core
             if (resultScript.result.rowsCount != 0)
             {
                 SQLScriptTransact = identifier._dataset.Tables[resultScript.token].Rows[0][SQLTransactField].ToString();
-                SQLScriptTransact = "/*" + JsonConvert.SerializeObject(SQLFormRequest.items) + "*/" + "\n" + "--Usuario>> " + SQLFormRequest.UserNameSession + "\n" + "\n" + SQLScriptTransact;
+                SQLScriptTransact = "/*" + JsonConvert.SerializeObject(SQLFormRequest.items).Replace("/*", "/ *").Replace("*/", "* /") + "*/" + "\n" + "--Usuario>> " + SQLFormRequest.UserNameSession?.Replace("\r", " ").Replace("\n", " ") + "\n" + "\n" + SQLScriptTransact;
                 foreach (DBRequest.ItemDBRequest item in SQLFormRequest.items)
                 {
                     SQLScriptTransact = SQLScriptTransact.Replace("'{" + item.name + "}'", "@" + item.name);
@@ -439,7 +439,7 @@ namespace data.sql.v1.Core
                         }
 
                         //----------------------------------------------------
-                        SQLScriptOnlyColumnsQuery = "select count(0) as TotalRows from (\n" + SQLScriptTransact + "\n) as TableTotalRows";
+                        SQLScriptOnlyColumnsQuery = "select count(0) as TotalRows from (\n" + GetFilteringScript(SQLScriptTransact, SQLFormRequest.filters) + "\n) as TableTotalRows";
                         resultScript = RunQuery(SQLScriptOnlyColumnsQuery, SQLFormRequest, CommandType.Text, false, false, SQLTransaction);
                         if (resultScript.result.rowsCount != 0)
                         {
@@ -486,7 +486,7 @@ namespace data.sql.v1.Core
                 {
                     if (!Task)//Ejecucion directa
                     {
-                        result = RunCommand(SQLScriptTransact, SQLFormRequest, null, CommandType.Text, false);
+                        result = RunCommand(SQLScriptTransact, SQLFormRequest, SQLTransaction, CommandType.Text, false);
                     }
 
                     if (Task)//se envia a procesar todo en conjunto despues
