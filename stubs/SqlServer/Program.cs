@@ -310,6 +310,12 @@ namespace SqlServer
                     Fail(0, 0xFE, new Exception("Could not find stored procedure '" + procedure + "'."));
                     return;
                 }
+                command.CommandText = "select count(*) from INFORMATION_SCHEMA.PARAMETERS where SPECIFIC_NAME = @name collate nocase";
+                if (parameters.Count > Convert.ToInt32(command.ExecuteScalar()))
+                {
+                    Fail(0, 0xFE, new Exception("Procedure or function '" + procedure + "' has too many arguments specified."));
+                    return;
+                }
                 Batch(body, parameters, true);
             }
         }

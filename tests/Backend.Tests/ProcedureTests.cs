@@ -17,7 +17,7 @@ namespace Backend.Tests
         [Fact]
         public void ProcedureReturnsRowsForItsDeclaredParameters()
         {
-            List<DBResponse> responses = Db.Execute(out _, Db.Request(5, "pa_socios_con_puntos", "", "minimo", 20, "usuario", "no declarado"));
+            List<DBResponse> responses = Db.Execute(out _, Db.Request(5, "pa_socios_con_puntos", "", "minimo", 20, "usuario", "no declarado", "min", 0));
 
             Assert.Empty(responses[0].Errors);
             Assert.Equal("Luis", Assert.Single(responses[0].result.rows)["NOMBRE"]);

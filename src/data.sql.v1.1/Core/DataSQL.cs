@@ -317,7 +317,7 @@ namespace data.sql.v1.Core
                                 SQLCmmnd.Parameters.AddWithValue("@" + item.name, item.value);
                             }
 
-                            if (returnidOnTrans && SchemaData.Select(string.Format("{0} LIKE '%{1}%'", "PARAMETER_NAME", item.name)).Length != 0)
+                            if (returnidOnTrans && SchemaData.Select(string.Format("{0} = '@{1}'", "PARAMETER_NAME", item.name.Replace("'", "''"))).Length != 0)
                             {
                                 SQLCmmnd.Parameters.AddWithValue("@" + item.name, item.value);
                             }
