@@ -44,7 +44,7 @@ namespace data.sql.v1.Core
             }
 
             // SI EL ARCHIVO NO ESTA EN FORMATO BINARIO NI EN BLOB EL SISTEMA TOMA DE DIRECTORIO
-            if (!String.IsNullOrEmpty(response.result.rows[0]["PATH_LOCAL"].ToString()))
+            if (!String.IsNullOrEmpty(response.result.rows[0]["PATH_LOCAL"].ToString()) && String.IsNullOrEmpty(response.result.rows[0]["ARCHIVO"].ToString()) && String.IsNullOrEmpty(response.result.rows[0]["URL_BLOB"].ToString()))
             {
                 content = File.ReadAllBytes(response.result.rows[0]["PATH_LOCAL"].ToString());
             }
@@ -119,7 +119,7 @@ namespace data.sql.v1.Core
             }
             catch
             {
-
+                throw;
             }
             return data;
         }

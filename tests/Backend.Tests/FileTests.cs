@@ -40,10 +40,12 @@ namespace Backend.Tests
             blob.Upload(new BinaryData(remote), true);
             Store("F-LOCAL", "local.bin", path);
             Store("F-SQL", "sql.bin", path, stored);
+            Store("F-SQL-MOVIDO", "sql.bin", path + ".movido", stored);
             Store("F-BLOB", "remoto.bin", null, null, blob.Uri.ToString());
 
             AssertSameBytes(DataUtils.DownloadFile("F-LOCAL"), local, "local.bin");
             AssertSameBytes(DataUtils.DownloadFile("F-SQL"), stored, "sql.bin");
+            Assert.Equal(stored, DataUtils.DownloadFile("F-SQL-MOVIDO").content);
             DBFileResult fromBlob = DataUtils.DownloadFile("F-BLOB");
             AssertSameBytes(fromBlob, remote, "remoto.bin");
             Assert.Equal(blob.Uri.ToString(), fromBlob.blobUrl);
@@ -82,6 +84,7 @@ namespace Backend.Tests
             Assert.Equal(2, rows.Count);
             Assert.Equal("10", rows[0]["CODIGO"]);
             Assert.Equal("Luis", rows[1]["NOMBRE"]);
+            Assert.Equal("El archivo solicitado no existe.", Assert.Throws<Exception>(() => DataUtils.ReadExcelFromFile("F-NO-EXISTE")).Message);
         }
     }
 }
