@@ -1,7 +1,7 @@
 // Stand-ins for the mail hosts of DataSQL.EmailData, on loopback: an SMTP server on port 25 (STARTTLS, AUTH),
 // handed on to the SmtpServer package, and SendGrid's API behind an HTTPS proxy (CONNECT) that accepts
-// POST /v3/mail/send with the API key given and answers 202 (401 for another key). Each message is kept as a file in the folder given; the certificates
-// come from a local CA whose certificate is written there as ca.pem.
+// POST /v3/mail/send with the API key given and answers 202 (401 for another key). Each message is kept
+// as a file in the folder given; the certificates come from a local CA whose certificate is written there as ca.pem.
 // Usage: dotnet run -- <folder> <smtp user> <smtp password> <proxy port> <SendGrid API key>
 using System;
 using System.Buffers;
@@ -111,10 +111,9 @@ namespace Mail
                 {
                     Keep(".json", body);
                 }
-                string denied = "{\"errors\":[{\"message\":\"clave de API no valida\"}]}";
-                byte[] answer = Encoding.ASCII.GetBytes(!send ? "HTTP/1.1 404 Not Found\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"
-                    : allowed ? "HTTP/1.1 202 Accepted\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"
-                    : "HTTP/1.1 401 Unauthorized\r\nContent-Type: application/json\r\nContent-Length: " + denied.Length + "\r\nConnection: close\r\n\r\n" + denied);
+                string status = !send ? "404 Not Found" : allowed ? "202 Accepted" : "401 Unauthorized";
+                string denied = send && !allowed ? "{\"errors\":[{\"message\":\"clave de API no valida\"}]}" : "";
+                byte[] answer = Encoding.ASCII.GetBytes("HTTP/1.1 " + status + "\r\nContent-Length: " + denied.Length + "\r\nConnection: close\r\n\r\n" + denied);
                 tls.Write(answer);
                 tls.Flush();
             }
