@@ -787,12 +787,12 @@ namespace data.sql.v1.Core
                             string SMTPPwd = ConfigurationManager.AppSettings["pwdsmptp"];
                             string SMTPSender = ConfigurationManager.AppSettings["sendersmtp"];
 
-                            bool useSengrip = Convert.ToBoolean(ConfigurationManager.AppSettings["useSengrid"]);
-                            string SENGRIPKey = ConfigurationManager.AppSettings["apiSengrid"];
+                            bool useSendGrid = Convert.ToBoolean(ConfigurationManager.AppSettings["useSengrid"]);
+                            string SendGridKey = ConfigurationManager.AppSettings["apiSengrid"];
 
                             char[] charSeparators = new char[] { ',', ';', '|', ':' };
 
-                            if (!useSengrip)
+                            if (!useSendGrid)
                             {
                                 using (SmtpClient smtp = new SmtpClient(SMTPServer, 25))
                                 {
@@ -841,7 +841,7 @@ namespace data.sql.v1.Core
                             }
                             else
                             {
-                                var client = new SendGridClient(SENGRIPKey);
+                                var client = new SendGridClient(SendGridKey);
                                 var SGMessage = new SendGridMessage()
                                 {
                                     From = new EmailAddress(SMTPUser, SMTPSender),
