@@ -276,7 +276,7 @@ namespace data.sql.v1.Core
             DBResponse result = new DBResponse();
             DataTable ResultData = new DataTable();
             DataTable SchemaData = new DataTable();
-            bool returnidOnTrans = false;
+            bool isStoredProcedure = false;
 
             if (SQLTransact.Length != 0)
             {
@@ -299,7 +299,7 @@ namespace data.sql.v1.Core
                     {
                         if (SQLType == CommandType.StoredProcedure)
                         {
-                            returnidOnTrans = true;
+                            isStoredProcedure = true;
                             _conection.Open();
                             SchemaData = _conection.GetSchema("ProcedureParameters", new string[] { null, null, SQLTransact });
                             _conection.Close();
@@ -312,12 +312,12 @@ namespace data.sql.v1.Core
                                 item.value = DBNull.Value;
                             }
 
-                            if (!returnidOnTrans)
+                            if (!isStoredProcedure)
                             {
                                 SQLCmmnd.Parameters.AddWithValue("@" + item.name, item.value);
                             }
 
-                            if (returnidOnTrans && SchemaData.Select(string.Format("{0} = '@{1}'", "PARAMETER_NAME", item.name.Replace("'", "''"))).Length != 0)
+                            if (isStoredProcedure && SchemaData.Select(string.Format("{0} = '@{1}'", "PARAMETER_NAME", item.name.Replace("'", "''"))).Length != 0)
                             {
                                 SQLCmmnd.Parameters.AddWithValue("@" + item.name, item.value);
                             }
@@ -364,7 +364,7 @@ namespace data.sql.v1.Core
             string SQLScriptCurrentPage = "0";
             bool SQLScriptUsePagination = false;
             string SQLScriptOnlyColumns = "";
-            string SQLScriptOnlyColumnsQuery = "";
+            string SQLScriptTotalRows = "";
             int TotalRows = 0;
             bool lockPaginable = false;
 
@@ -439,8 +439,8 @@ namespace data.sql.v1.Core
                         }
 
                         //----------------------------------------------------
-                        SQLScriptOnlyColumnsQuery = "select count(0) as TotalRows from (\n" + GetFilteringScript(SQLScriptTransact, SQLFormRequest.filters) + "\n) as TableTotalRows";
-                        resultScript = RunQuery(SQLScriptOnlyColumnsQuery, SQLFormRequest, CommandType.Text, false, false, SQLTransaction);
+                        SQLScriptTotalRows = "select count(0) as TotalRows from (\n" + GetFilteringScript(SQLScriptTransact, SQLFormRequest.filters) + "\n) as TableTotalRows";
+                        resultScript = RunQuery(SQLScriptTotalRows, SQLFormRequest, CommandType.Text, false, false, SQLTransaction);
                         if (resultScript.result.rowsCount != 0)
                         {
                             TotalRows = Convert.ToInt32(resultScript.result.rows[0]["TotalRows"].ToString());
@@ -596,7 +596,7 @@ namespace data.sql.v1.Core
             int _Count = 0;
 
             string SQLUpdate = "";
-            int COUNT;
+            int WhereIndex;
             string SQLUpdateFinal = "";
 
             if (SQLFormRequest.table.Length != 0 && SQLFormRequest.items.Count != 0 && SQLFormRequest.condition.Length != 0)
@@ -612,13 +612,13 @@ namespace data.sql.v1.Core
                 if (resultScript.Errors.Count() == 0)
                 {
                     SQLUpdate = resultScript.SQLScriptUpdate;
-                    COUNT = SQLUpdate.IndexOf("WHERE");
-                    SQLUpdateFinal = SQLUpdate.Substring(0, COUNT);
+                    WhereIndex = SQLUpdate.IndexOf("WHERE");
+                    SQLUpdateFinal = SQLUpdate.Substring(0, WhereIndex);
                     SQLUpdateFinal = SQLUpdateFinal + " WHERE " + SQLFormRequest.condition;
 
                     foreach (DBRequest.ItemDBRequest item in SQLFormRequest.items)
                     {
-                        if (SQLUpdate.Substring(0, COUNT).ToUpper().Contains(string.Format("[{0}]", item.name.ToUpper())))
+                        if (SQLUpdate.Substring(0, WhereIndex).ToUpper().Contains(string.Format("[{0}]", item.name.ToUpper())))
                         {
                             _Count++;
                             item.name = string.Format("p{0}", _Count);
@@ -741,15 +741,15 @@ namespace data.sql.v1.Core
                                 if (tablerow_source != null)
                                 {
                                     var columnSources = tablerow_source.SelectNodes("tr")[0].SelectNodes("td");
-                                    int countdown = 0;
+                                    int rowNumber = 0;
                                     if (columnSources != null)
                                     {
                                         formBody.DocumentNode.SelectSingleNode(string.Format("//table[@id='{0}']/tbody/tr", email_tableDetail)).RemoveAll();
                                         foreach (Dictionary<string,object> rowitem in sendingDB.result.rows)//se procesaran los registros del query email
                                         {
                                             //creando la fila para la tabla destino o generacion automatica
-                                            countdown += 1;
-                                            var RowID = string.Format("fila-{0}", countdown);
+                                            rowNumber += 1;
+                                            var RowID = string.Format("fila-{0}", rowNumber);
                                             //fila
                                             var newrow = formBody.CreateElement("tr");
                                             newrow.Attributes.Add("id", RowID);
