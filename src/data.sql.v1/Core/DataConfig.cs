@@ -50,7 +50,6 @@ namespace data.sql.v1.Core
             var dbResponseList = new List<DB.DBResponse>();
             var dataSql = new DataSQL(_dataConfig);
             var iCountErrors = dataSql.Errors.Count;
-            var _events = new List<DB.DBResponse>();
 
             dataSql._dBRequests = this.dBRequests;
 

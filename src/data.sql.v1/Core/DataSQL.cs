@@ -734,7 +734,7 @@ namespace data.sql.v1.Core
                         formBody.LoadHtml(Body);//mapeando tabla principal
                         if (formBody.DocumentNode.Descendants("table").Any() && email_tableDetail != null)
                         {
-                            var formBodyTable = formBody.DocumentNode.SelectSingleNode("//table[@id='" + (email_tableDetail != null ? email_tableDetail.ToString() : (string)null) + "']");
+                            var formBodyTable = formBody.DocumentNode.SelectSingleNode("//table[@id='" + email_tableDetail + "']");
                             if (formBodyTable != null && formBodyTable.Descendants("tbody").Any()) //solo procesara la tabla si existe
                             {
                                 var tablerow_source = formBodyTable.Descendants("tbody").First();
