@@ -85,41 +85,34 @@ namespace data.sql.v1.Core
         public static List<Dictionary<String, Object>> ReadExcelFromFile(String token)
         {
             List<Dictionary<String, Object>> data = new List<Dictionary<String, Object>>();
-            try
+            DBFileResult dBFileResult = DownloadFile(token);
+            MemoryStream memoryStream = new MemoryStream(dBFileResult.content);
+            var workbook = new XLWorkbook(memoryStream);
+            var worksheet = workbook.Worksheet(1);
+            List<String> headers = new List<string>();
+            Int32 index = 0;
+            bool first = true;
+            foreach (var row in worksheet.Rows())
             {
-                DBFileResult dBFileResult = DownloadFile(token);
-                MemoryStream memoryStream = new MemoryStream(dBFileResult.content);
-                var workbook = new XLWorkbook(memoryStream);
-                var worksheet = workbook.Worksheet(1);
-                List<String> headers = new List<string>();
-                Int32 index = 0;
-                bool first = true;
-                foreach (var row in worksheet.Rows())
+                if (first)
                 {
-                    if (first)
+                    // headers
+                    foreach (var cel in row.Cells())
                     {
-                        // headers
-                        foreach (var cel in row.Cells())
-                        {
-                            headers.Add(cel.Value.ToString());
-                        }
-                        first = false;
-                        continue;
+                        headers.Add(cel.Value.ToString());
                     }
-                    Dictionary<String, Object> item = new Dictionary<string, object>();
-                    index = 0;
-                    foreach (var header in headers)
-                    {
-                        index++;
-                        item.Add(header.Trim(), row.Cell(index).Value.ToString());
-                    }
-
-                    data.Add(item);
+                    first = false;
+                    continue;
                 }
-            }
-            catch
-            {
-                throw;
+                Dictionary<String, Object> item = new Dictionary<string, object>();
+                index = 0;
+                foreach (var header in headers)
+                {
+                    index++;
+                    item.Add(header.Trim(), row.Cell(index).Value.ToString());
+                }
+
+                data.Add(item);
             }
             return data;
         }
